@@ -42,7 +42,7 @@ Window SetParent(Window child, Window parent)
 {
     XWindowAttributes result;
     if (!attributes(child, &result) || !attributes(parent, &result)) return 0;
-    Window root, above = child, *children;
+    Window root, above, *children;
     unsigned int count;
     for (;;)
     {
