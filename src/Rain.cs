@@ -5,7 +5,7 @@ using System.Windows.Forms;
 internal sealed class Rain : Form
 {
     private const string Glyphs = "アイウエオカキクケコサシスセソタチツテトナニヌネノハヒフヘホマミムメモヤユヨラリルレロワヲン0123456789・※＋＝：";
-    private readonly int Cell;
+    private readonly int cellSize;
     private readonly double speedMultiplier;
     private readonly Random random;
     private readonly Font font;
@@ -31,7 +31,7 @@ internal sealed class Rain : Form
         int requestedSize = RainSettings.Read("CharacterSize", 16, 10, 48);
         if (embeddedPreview) requestedSize = Math.Max(6, Math.Min(10, (int)Math.Round(requestedSize * .5)));
         font = new Font("Yu Gothic", requestedSize, FontStyle.Regular, GraphicsUnit.Pixel);
-        Cell = requestedSize + (embeddedPreview ? 2 : 4);
+        cellSize = requestedSize + (embeddedPreview ? 2 : 4);
         speedMultiplier = RainSettings.Read("Speed", 100, 25, 250) / 100.0;
         startMouse = Cursor.Position;
         Text = "Digital Rain";
@@ -74,7 +74,7 @@ internal sealed class Rain : Form
 
     private void Animate(object sender, EventArgs args)
     {
-        int columns = Math.Max(1, ClientSize.Width / Cell), rows = Math.Max(1, ClientSize.Height / Cell);
+        int columns = Math.Max(1, ClientSize.Width / cellSize), rows = Math.Max(1, ClientSize.Height / cellSize);
         if (streams.Length != columns)
         {
             streams = new Stream[columns];
@@ -104,9 +104,9 @@ internal sealed class Rain : Form
             for (int segment = 0; segment < stream.Length; segment++)
             {
                 int row = head - segment;
-                if (row < 0 || row * Cell >= ClientSize.Height) continue;
+                if (row < 0 || row * cellSize >= ClientSize.Height) continue;
                 int intensity = segment == 0 ? 17 : 16 - 16 * segment / stream.Length;
-                e.Graphics.DrawString(stream.Symbols[((row % stream.Length) + stream.Length) % stream.Length].ToString(), font, colors[intensity], column * Cell + 3, row * Cell);
+                e.Graphics.DrawString(stream.Symbols[((row % stream.Length) + stream.Length) % stream.Length].ToString(), font, colors[intensity], column * cellSize + 3, row * cellSize);
             }
         }
     }
