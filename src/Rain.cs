@@ -40,7 +40,7 @@ internal sealed class Rain : Form
         ShowInTaskbar = !fullScreen;
         for (int i = 0; i < colors.Length - 1; i++)
             colors[i] = new SolidBrush(Color.FromArgb(i * 2, 14 + i * 13, i * 5));
-        colors[17] = new SolidBrush(Color.FromArgb(215, 255, 226));
+        colors[colors.Length - 1] = new SolidBrush(Color.FromArgb(215, 255, 226));
         timer = new Timer { Interval = 32 };
         timer.Tick += Animate;
         if (fullScreen)
